@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -78,7 +79,7 @@ namespace OmniPOS.Desktop
             AppDomain.CurrentDomain.AssemblyResolve += (sender, resolveArgs) =>
             {
                 // The handler must be registered before any method that references WebView2 types
-                // is JIT-compiled. Main itself constructs MainForm, so it must never touch those
+                // is JIT-compiled. RunMainForm constructs MainForm, so Main never touches those
                 // types directly.
                 try
                 {
@@ -198,6 +199,16 @@ namespace OmniPOS.Desktop
 
             // 6. Open main native window
             string targetUrl = $"http://127.0.0.1:{_port}/";
+            RunMainForm(targetUrl);
+        }
+
+        /// <summary>
+        /// Kept out of Main so that compiling Main loads no WebView2 type before the resolver is
+        /// registered.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RunMainForm(string targetUrl)
+        {
             // Application.Run blocks until the form closes or Application.Exit is called from the
             // tray menu.
             _mainForm = new MainForm(targetUrl, _appIcon);
