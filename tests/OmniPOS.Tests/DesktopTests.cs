@@ -8,7 +8,7 @@ namespace OmniPOS.Tests;
 public class DesktopTests : MonoTest
 {
     private const string Url = "http://127.0.0.1:18080/";
-    private const string Title = "OmniPOS Enterprise Edition - Point of Sale";
+    private const string Title = "^OmniPOS Enterprise Edition - Point of Sale$";
 
     private void StartDesktop(string app, IDictionary<string, string>? env = null) =>
         StartMono(Path.Combine(app, "OmniPOS.exe"), null, env);
@@ -109,7 +109,7 @@ public class DesktopTests : MonoTest
         string file = Path.Combine(Temp, "not-a-folder");
         File.WriteAllText(file, "");
         StartDesktop(CopyDesktopBuild(), new Dictionary<string, string> { ["XDG_DATA_HOME"] = Path.Combine(file, "data") });
-        WaitForWindow("OmniPOS Enterprise Notice");
+        WaitForWindow("^OmniPOS Enterprise Notice$");
     }
 
     [Fact]

@@ -77,15 +77,18 @@ public abstract class MonoTest : IDisposable
         return output.Trim();
     }
 
-    /// <summary>Waits for a window with exactly this title and returns its id.</summary>
-    protected static string WaitForWindow(string title)
+    /// <summary>
+    /// Waits for a window whose name matches the pattern and returns its id once it is shown. Mono names the X window
+    /// of each control after its text too.
+    /// </summary>
+    protected static string WaitForWindow(string pattern)
     {
         for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(250))
         {
-            string ids = Xdotool("search", "--name", "^" + System.Text.RegularExpressions.Regex.Escape(title) + "$");
+            string ids = Xdotool("search", "--onlyvisible", "--name", pattern);
             if (ids.Length > 0) return ids.Split('\n')[0];
         }
-        throw new TimeoutException("no window " + title);
+        throw new TimeoutException("no window " + pattern);
     }
 
     /// <summary>Ends every process started from, or working on, this test's temp folder.</summary>
