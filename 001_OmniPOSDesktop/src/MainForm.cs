@@ -106,11 +106,14 @@ namespace OmniPOS.Desktop
                 // Grant native permissions (Camera, Microphone, Clipboard read)
                 _webView.CoreWebView2.PermissionRequested += (s, args) =>
                 {
-                    // Only these three kinds are granted. Any other request keeps the engine's
-                    // default state and is neither allowed nor denied here.
-                    if (args.PermissionKind == CoreWebView2PermissionKind.Microphone ||
+                    // Only these three kinds are granted, and only to the local terminal host's own
+                    // origin. Any other request keeps the engine's default state and is neither
+                    // allowed nor denied here.
+                    if ((args.PermissionKind == CoreWebView2PermissionKind.Microphone ||
                         args.PermissionKind == CoreWebView2PermissionKind.Camera ||
-                        args.PermissionKind == CoreWebView2PermissionKind.ClipboardRead)
+                        args.PermissionKind == CoreWebView2PermissionKind.ClipboardRead) &&
+                        Uri.TryCreate(args.Uri, UriKind.Absolute, out Uri? origin) &&
+                        Uri.Compare(origin, new Uri(_targetUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         args.State = CoreWebView2PermissionState.Allow;
                     }

@@ -60,13 +60,14 @@ namespace OmniPOS.Desktop
                 // DPI awareness must be set before any window is created, so this runs first in
                 // Main. The value -4 is the per-monitor v2 context, which only newer Windows 10
                 // builds accept. On older systems the entry point is missing, which throws
-                // EntryPointNotFoundException; the outer catch then skips the fallbacks below.
-                bool dpiSuccess = SetProcessDpiAwarenessContext(new IntPtr(-4)); // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
+                // EntryPointNotFoundException; each call catches its own so the fallbacks still run.
+                bool dpiSuccess = false;
+                try { dpiSuccess = SetProcessDpiAwarenessContext(new IntPtr(-4)); } catch { } // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
                 if (!dpiSuccess)
                 {
-                    // This returns an HRESULT, and 0 (S_OK) means success. It only runs when the
-                    // call above returned false rather than threw.
-                    dpiSuccess = SetProcessDpiAwareness(2) == 0; // PROCESS_PER_MONITOR_DPI_AWARE
+                    // This returns an HRESULT, and 0 (S_OK) means success. It runs when the call
+                    // above returned false or threw.
+                    try { dpiSuccess = SetProcessDpiAwareness(2) == 0; } catch { } // PROCESS_PER_MONITOR_DPI_AWARE
                     if (!dpiSuccess)
                     {
                         SetProcessDPIAware(); // System DPI Aware fallback
@@ -200,6 +201,9 @@ namespace OmniPOS.Desktop
             // 6. Open main native window
             string targetUrl = $"http://127.0.0.1:{_port}/";
             RunMainForm(targetUrl);
+
+            // Closing the window ends the program too, so the tray icon is removed here as well.
+            try { _trayIcon!.Visible = false; } catch { }
         }
 
         /// <summary>
@@ -281,11 +285,13 @@ namespace OmniPOS.Desktop
 
         /// <summary>
         /// Up to 20 consecutive ports are tried, 18080 through 18099. A fresh listener is needed
-        /// each time because a failed Start leaves the old one unusable.
+        /// each time because a failed Start leaves the old one unusable. If none starts, the last
+        /// failure is shown and the program ends.
         /// </summary>
         private static void StartLocalServer()
         {
             int startPort = 18080;
+            Exception? startError = null;
             for (int p = startPort; p < startPort + 20; p++)
             {
                 try
@@ -299,13 +305,25 @@ namespace OmniPOS.Desktop
                     _port = p;
                     break;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    startError = ex;
                     if (_listener != null)
                     {
                         try { _listener.Close(); } catch { }
                     }
                 }
+            }
+
+            if (_listener == null || !_listener.IsListening)
+            {
+                MessageBox.Show(
+                    $"OmniPOS could not start its local terminal host on ports {startPort} to {startPort + 19}.\r\n\r\nDetails: {startError?.Message}",
+                    "OmniPOS Enterprise Notice",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error
+                );
+                Environment.Exit(1);
             }
 
             // A background thread does not keep the process alive after the UI thread leaves

@@ -293,7 +293,8 @@ namespace OmniPOS.Installer
                 // 0. Kill running OmniPOS instances to avoid file-lock extraction failures
                 foreach (var proc in Process.GetProcessesByName("OmniPOS"))
                 {
-                    try { proc.Kill(); } catch { }
+                    // Kill only starts the termination, so the exit is awaited before files are replaced.
+                    try { proc.Kill(); proc.WaitForExit(); } catch { }
                 }
 
                 // 1. Create target directory
@@ -418,17 +419,22 @@ namespace OmniPOS.Installer
             catch (Exception ex)
             {
                 // Clearing _isInstalling and re-enabling the inputs lets the user retry after an
-                // error. Files already copied stay in place.
-                this.Invoke(new MethodInvoker(() =>
+                // error. Files already copied stay in place. A form that Cancel has already closed
+                // can't be invoked, and then no one is left to tell.
+                try
                 {
-                    _isInstalling = false;
-                    btnInstall.Enabled = true;
-                    btnBrowse.Enabled = true;
-                    txtDestination.Enabled = true;
-                    lblStatus.ForeColor = Color.FromArgb(239, 68, 68);
-                    lblStatus.Text = "Installation error: " + ex.Message;
-                    MessageBox.Show("An error occurred during installation: " + ex.Message, "Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }));
+                    this.Invoke(new MethodInvoker(() =>
+                    {
+                        _isInstalling = false;
+                        btnInstall.Enabled = true;
+                        btnBrowse.Enabled = true;
+                        txtDestination.Enabled = true;
+                        lblStatus.ForeColor = Color.FromArgb(239, 68, 68);
+                        lblStatus.Text = "Installation error: " + ex.Message;
+                        MessageBox.Show("An error occurred during installation: " + ex.Message, "Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }));
+                }
+                catch { }
             }
         }
 

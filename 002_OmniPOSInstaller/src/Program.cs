@@ -51,6 +51,8 @@ namespace OmniPOS.Installer {
                         "OmniPOS Enterprise", 
                         Path.Combine(targetDir, "OmniPOS.ico"));
                 } catch {
+                    // A partial install ends with a failure code for the caller.
+                    Environment.ExitCode = 1;
                 }
             } else {
                 Application.Run(new InstallerForm());

@@ -80,6 +80,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
+        public string Uri { get; }
         public CoreWebView2PermissionKind PermissionKind { get; }
         public CoreWebView2PermissionState State { get; set; }
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -10,7 +11,7 @@ public class DesktopTests : MonoTest
     private const string Url = "http://127.0.0.1:18080/";
     private const string Title = "^OmniPOS Enterprise Edition - Point of Sale$";
 
-    private void StartDesktop(string app, IDictionary<string, string>? env = null) =>
+    private Process StartDesktop(string app, IDictionary<string, string>? env = null) =>
         StartMono(Path.Combine(app, "OmniPOS.exe"), null, env);
 
     [Fact]
@@ -86,20 +87,29 @@ public class DesktopTests : MonoTest
     }
 
     [Fact]
-    public async Task D7_TakenPortFallsBackToTheNext()
+    public async Task D7_TakenPortFallsBackToTheNextAndNoFreePortEndsWithTheReason()
     {
-        var held = new TcpListener(IPAddress.Loopback, 18080);
-        held.Start();
+        var held = Enumerable.Range(18080, 20).Select(port => new TcpListener(IPAddress.Loopback, port)).ToList();
+        held[0].Start();
         try
         {
-            StartDesktop(CopyDesktopBuild());
+            string app = CopyDesktopBuild();
+            StartDesktop(app);
             WaitForWindow(Title);
             var response = await GetAsync("http://127.0.0.1:18081/ping");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            StopAll();
+
+            held.Skip(1).ToList().ForEach(listener => listener.Start());
+            var desktop = StartDesktop(app);
+            Xdotool("windowfocus", WaitForWindow("^OmniPOS Enterprise Notice$"));
+            Xdotool("key", "Return");
+            Assert.True(desktop.WaitForExit(30000));
+            Assert.Equal(1, desktop.ExitCode);
         }
         finally
         {
-            held.Stop();
+            held.ForEach(listener => listener.Stop());
         }
     }
 

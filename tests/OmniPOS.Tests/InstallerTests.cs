@@ -14,14 +14,14 @@ public class InstallerTests : MonoTest
     private string InstallDir => Path.Combine(Home, ".local", "share", "Programs", "OmniPOS");
     private string DesktopShortcut => Path.Combine(Home, "Desktop", "OmniPOS Enterprise.lnk");
 
-    private void StartInstaller(params string[] args)
+    private Process StartInstaller(params string[] args)
     {
         string setup = Path.Combine(Temp, "setup", "OmniPOS.Installer.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(setup)!);
-        File.Copy(Path.Combine(BuildDir("002_OmniPOSInstaller"), "OmniPOS.Installer.exe"), setup);
+        File.Copy(Path.Combine(BuildDir("002_OmniPOSInstaller"), "OmniPOS.Installer.exe"), setup, true);
         Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
         string path = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
-        StartMono(setup, Temp, new Dictionary<string, string> { ["PATH"] = path }, args);
+        return StartMono(setup, Temp, new Dictionary<string, string> { ["PATH"] = path }, args);
     }
 
     /// <summary>Shortcuts are saved by a process that the installer does not wait for.</summary>
@@ -75,12 +75,20 @@ public class InstallerTests : MonoTest
     }
 
     [Fact]
-    public void I7_SilentInstallCopiesTheBuiltProgramAndMakesTheDesktopShortcut()
+    public void I7_SilentInstallCopiesTheBuiltProgramAndMakesTheDesktopShortcutElseFails()
     {
-        StartInstaller("/S");
+        var setup = StartInstaller("/S");
         string exe = Path.Combine(InstallDir, "OmniPOS.exe");
         Assert.Contains("TargetPath=" + exe + "\n", WaitForFile(DesktopShortcut));
         AssertBuiltFilesInstalled("OmniPOS.exe", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll");
+        Assert.True(setup.WaitForExit(30000));
+        Assert.Equal(0, setup.ExitCode);
+
+        File.Delete(Path.Combine(InstallDir, "index.html"));
+        Directory.CreateDirectory(Path.Combine(InstallDir, "index.html"));
+        setup = StartInstaller("/silent");
+        Assert.True(setup.WaitForExit(30000));
+        Assert.Equal(1, setup.ExitCode);
     }
 
     [Fact]

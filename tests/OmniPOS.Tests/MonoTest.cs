@@ -36,7 +36,7 @@ public abstract class MonoTest : IDisposable
         return to;
     }
 
-    protected void StartMono(string exe, string? workingDir = null, IDictionary<string, string>? env = null, params string[] args)
+    protected Process StartMono(string exe, string? workingDir = null, IDictionary<string, string>? env = null, params string[] args)
     {
         Directory.CreateDirectory(Home);
         var psi = new ProcessStartInfo("mono") { WorkingDirectory = workingDir ?? Path.GetDirectoryName(exe)! };
@@ -45,7 +45,7 @@ public abstract class MonoTest : IDisposable
         foreach (string key in psi.Environment.Keys.Where(k => k.StartsWith("XDG_")).ToList()) psi.Environment.Remove(key);
         psi.Environment["HOME"] = Home;
         foreach (var pair in env ?? new Dictionary<string, string>()) psi.Environment[pair.Key] = pair.Value;
-        Process.Start(psi);
+        return Process.Start(psi)!;
     }
 
     /// <summary>
