@@ -18,7 +18,7 @@ public class InstallerTests : MonoTest
     {
         string setup = Path.Combine(Temp, "setup", "OmniPOS.Installer.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(setup)!);
-        File.Copy(Path.Combine(BuildDir("002_OmniPOSInstaller"), "OmniPOS.Installer.exe"), setup, true);
+        File.Copy(Path.Combine(BuildDir("OmniPOS.Installer"), "OmniPOS.Installer.exe"), setup, true);
         Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
         string path = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
         return StartMono(setup, Temp, new Dictionary<string, string> { ["PATH"] = path }, args);
@@ -36,7 +36,7 @@ public class InstallerTests : MonoTest
     {
         foreach (string name in names)
         {
-            Assert.Equal(File.ReadAllBytes(Path.Combine(BuildDir("001_OmniPOSDesktop"), name)), File.ReadAllBytes(Path.Combine(InstallDir, name)));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(BuildDir("OmniPOS.Desktop"), name)), File.ReadAllBytes(Path.Combine(InstallDir, name)));
         }
     }
 

@@ -26,7 +26,7 @@ public abstract class MonoTest : IDisposable
     /// <summary>Copies the build folder of OmniPOS.exe into Temp/app.</summary>
     protected string CopyDesktopBuild()
     {
-        string from = BuildDir("001_OmniPOSDesktop"), to = Path.Combine(Temp, "app");
+        string from = BuildDir("OmniPOS.Desktop"), to = Path.Combine(Temp, "app");
         foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
         {
             string target = Path.Combine(to, Path.GetRelativePath(from, file));
