@@ -86,15 +86,15 @@ namespace OmniPOS.Desktop
                 {
                     // Only the simple name is kept, so version and public key token are ignored.
                     // Any file or resource with that name satisfies the request.
-                    string fullName = new AssemblyName(resolveArgs.Name).Name!;
+                    string simpleName = new AssemblyName(resolveArgs.Name).Name!;
                     
                     // 1. Check root folder on disk
                     string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                    string pathRoot = Path.Combine(baseDir, fullName + ".dll");
+                    string pathRoot = Path.Combine(baseDir, simpleName + ".dll");
                     if (File.Exists(pathRoot)) return Assembly.LoadFrom(pathRoot);
 
                     // 2. Check lib folder on disk
-                    string pathLib = Path.Combine(baseDir, "lib", fullName + ".dll");
+                    string pathLib = Path.Combine(baseDir, "lib", simpleName + ".dll");
                     if (File.Exists(pathLib)) return Assembly.LoadFrom(pathLib);
 
                     // 3. Check for embedded assembly resources within this main executable
@@ -103,7 +103,7 @@ namespace OmniPOS.Desktop
                     // satisfies a request for "Bar". The first match in enumeration order wins.
                     foreach (var resName in currentAssembly.GetManifestResourceNames())
                     {
-                        if (resName.EndsWith(fullName + ".dll", StringComparison.OrdinalIgnoreCase))
+                        if (resName.EndsWith(simpleName + ".dll", StringComparison.OrdinalIgnoreCase))
                         {
                             using (Stream? stream = currentAssembly.GetManifestResourceStream(resName))
                             {
@@ -165,11 +165,10 @@ namespace OmniPOS.Desktop
                 if (html.Contains("/src/main.tsx") && !indexPath.Contains("dist"))
                 {
                     // Try dist folders one more time (case sensitivity or context gap)
-                    string currentAppDir = AppDomain.CurrentDomain.BaseDirectory;
-                    string alternatePath = Path.Combine(currentAppDir, "dist-binaries", "index.html");
+                    string alternatePath = Path.Combine(appDir, "dist-binaries", "index.html");
                     if (!File.Exists(alternatePath))
                     {
-                        alternatePath = Path.Combine(currentAppDir, "dist", "index.html");
+                        alternatePath = Path.Combine(appDir, "dist", "index.html");
                     }
                     if (File.Exists(alternatePath))
                     {
@@ -290,7 +289,7 @@ namespace OmniPOS.Desktop
         /// </summary>
         private static void StartLocalServer()
         {
-            int startPort = 18080;
+            int startPort = _port;
             Exception? startError = null;
             for (int p = startPort; p < startPort + 20; p++)
             {

@@ -66,8 +66,7 @@ namespace OmniPOS.Installer {
         /// </summary>
         private static void ExtractSilentResource(string resourceName, string outputPath) {
             Assembly asm = Assembly.GetExecutingAssembly();
-            var names = asm.GetManifestResourceNames();
-            foreach (var name in names) {
+            foreach (var name in asm.GetManifestResourceNames()) {
                 // Resource names carry a namespace prefix, so a suffix match is used. The first
                 // name ending with resourceName wins, so two resources sharing that ending would
                 // pick whichever is listed first.
